@@ -1,0 +1,5 @@
+namespace VelbeNo {
+    interface IEnqueueFile {
+        void enqueueFile(string filepath);
+    }
+}
