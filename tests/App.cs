@@ -136,6 +136,7 @@ namespace Tests {
         public static void Cancel(bool yes) {
             Click("button_cancel");
             Answer(yes ? DialogResult.Yes : DialogResult.No);
+            Wait(() => Ui(() => PreQueueForm.myself == null) == yes);
         }
 
         public static void SetAccounts(params string[] names_and_tokens) {

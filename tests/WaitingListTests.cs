@@ -33,7 +33,6 @@ namespace Tests {
             App.WaitForOptions();
             App.Cancel(true);
 
-            App.Wait(() => App.Ui(() => PreQueueForm.myself == null));
             App.Print("%PDF-1.4");
             Assert.NotSame(first, PreQueueForm.myself);
             Assert.Equal("Dokumente in Warteschlange: 1", App.Text("label_all_documents"));
@@ -97,7 +96,6 @@ namespace Tests {
             Assert.Equal(2, App.Listed().Length);
 
             App.Cancel(true);
-            App.Wait(() => App.Ui(() => PreQueueForm.myself == null));
             Assert.All(files, f => Assert.False(File.Exists(f)));
         }
     }
