@@ -27,10 +27,10 @@ namespace VelbeNo {
         }
 
         public class PreUploadOptions {
-            public List<AttachmentSet> attachmentsets = new List<AttachmentSet>();
-            public List<Material> attachments = new List<Material>();
-            public List<Material> papers = new List<Material>();
-            public List<Material> envelopes = new List<Material>();
+            public List<AttachmentSet> attachmentsets;
+            public List<Material> attachments;
+            public List<Material> papers;
+            public List<Material> envelopes;
             public string default_paper;
             public string default_envelope;
         }
