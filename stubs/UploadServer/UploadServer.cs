@@ -34,10 +34,8 @@ namespace UploadServer {
                     try {
                         context = listener.GetContext();
                     }
-                    catch (HttpListenerException) {
-                        return;
-                    }
-                    catch (ObjectDisposedException) {
+                    catch (Exception) {
+                        // Stop closed the listener.
                         return;
                     }
                     ThreadPool.QueueUserWorkItem(_ => handle(context));
