@@ -209,6 +209,7 @@ namespace VelbeNo
 			// Only the current form clears the reference, so the next file starts a new timer.
 			if (myself == this)
 				myself = null;
+			prequeued_files.ListChanged -= Prequeued_files_ListChanged;
 		}
 
 		private void button_cancel_Click(object sender, EventArgs e)

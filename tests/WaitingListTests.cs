@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using VelbeNo;
@@ -35,6 +36,8 @@ namespace Tests {
 
             App.Print("%PDF-1.4");
             Assert.NotSame(first, PreQueueForm.myself);
+            // The closed window no longer follows the list.
+            Assert.Equal("Dokumente in Warteschlange: 3", App.Ui(() => ((Label)typeof(PreQueueForm).GetField("label_all_documents", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(first)).Text));
             Assert.Equal("Dokumente in Warteschlange: 1", App.Text("label_all_documents"));
             App.WaitForOptions();
             App.Cancel(true);
