@@ -129,7 +129,16 @@ namespace VelbeNo
                 string uri = string.Format("ipc://{0}/EnqueueFile", remoting_channel_name);
                 IEnqueueFile obj = (IEnqueueFile)Activator.GetObject(typeof(IEnqueueFile), uri);
                 for (int i = 0; i < args.Length; i++) {
-                    obj.enqueueFile(args[i]);
+                    // The first instance takes the mutex before it serves the channel, so try again for a while.
+                    for (int attempt = 1; ; attempt++) {
+                        try {
+                            obj.enqueueFile(args[i]);
+                            break;
+                        }
+                        catch (Exception) when (attempt < 20) {
+                            Thread.Sleep(500);
+                        }
+                    }
                 }
                 MyLogger.writeOwnLine("Done");
             }

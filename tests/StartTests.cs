@@ -1,7 +1,11 @@
 using Microsoft.Win32;
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using System.Threading;
 using System.Windows.Forms;
 using VelbeNo;
 using Xunit;
@@ -53,6 +57,17 @@ namespace Tests {
             string log = File.ReadAllText(MyLogger.LogFile);
             Assert.Contains("trying to forward all arguments", log);
             Assert.Contains("arg0:" + file, log);
+            App.WaitForOptions();
+            App.Cancel(true);
+
+            // A start while the first instance does not serve its channel yet hands its file on once it does.
+            ChannelServices.UnregisterChannel(ChannelServices.RegisteredChannels.OfType<IpcChannel>().Single());
+            new Thread(() => { Thread.Sleep(1000); ChannelServices.RegisterChannel(new IpcChannel(Program.remoting_channel_name), false); }).Start();
+            second = AppDomain.CreateDomain("early start", null, AppDomain.CurrentDomain.SetupInformation);
+            second.ExecuteAssembly(typeof(Program).Assembly.Location, new[] { file = App.NewFile("%PDF-1.4 early") });
+            AppDomain.Unload(second);
+            App.WaitForWindow();
+            Assert.Equal(file, Assert.Single(App.Listed()).FilePath);
             App.WaitForOptions();
             App.Cancel(true);
         }
