@@ -51,6 +51,7 @@ namespace VelbeNo
             // However overwrite if the application is outdated.
             if (old_rk != null && old_rk.GetValue("assembly_version", "").ToString().Equals(_main_assembly_version_string)) {
                 old_rk.SetValue("EXE", Assembly.GetEntryAssembly().Location + " \"%1\"");
+                old_rk.Close();
                 return;
             }
             RegistryKey rk = null;
@@ -71,6 +72,7 @@ namespace VelbeNo
                 rk.SetValue("StartAt", 1, RegistryValueKind.DWord);
             }
             rk.SetValue("assembly_version", _main_assembly_version_string);
+            rk.Close();
         }
 
         [STAThread]
@@ -80,6 +82,7 @@ namespace VelbeNo
             RegistryKey local_machine = Registry.LocalMachine.OpenSubKey(keyname, false);
             if (local_machine != null) {
                 debug_mode = Convert.ToInt32(local_machine.GetValue("DebugMode", 0)) == 1;
+                local_machine.Close();
             }
 
             mutex = new Mutex(initiallyOwned: true, name: "Local\\" + _resource_manager.GetString("MUTEX_PREFIX") + "_" + mutex_suffix());

@@ -34,6 +34,8 @@ namespace Tests {
             rk.SetValue("EXE", "old");
             MethodInfo setup = typeof(Program).GetMethod("SetupRegistry", BindingFlags.NonPublic | BindingFlags.Static);
             setup.Invoke(null, null);
+            // Under Mono, closing a key makes other open handles to it stale.
+            rk = Registry.CurrentUser.OpenSubKey(App.Key, true);
             Assert.Equal("mine_%d.pdf", rk.GetValue("OutputFile"));
             Assert.Equal(7, rk.GetValue("StartAt"));
             Assert.Equal(exe, rk.GetValue("EXE"));
@@ -41,6 +43,7 @@ namespace Tests {
             // An outdated version rewrites the values, but keeps StartAt.
             rk.SetValue("assembly_version", "0.9");
             setup.Invoke(null, null);
+            rk = Registry.CurrentUser.OpenSubKey(App.Key, true);
             Assert.Equal(Path.GetTempPath() + "printupload_%d.pdf", rk.GetValue("OutputFile"));
             Assert.Equal(7, rk.GetValue("StartAt"));
             rk.SetValue("StartAt", 1);
