@@ -80,14 +80,15 @@ namespace VelbeNo {
         }
 
         public static void guiPreUploadOptions(string token, PreQueueForm form) {
+            // Answers through the hidden global form: the waiting list asks before it has shown and has a handle.
             Task.Run(() => {
                 try {
                     HttpWebRequest request = WebRequest.CreateHttp(url("options", "token", token));
                     PreUploadOptions options = answer<PreUploadOptions>(request);
-                    form.BeginInvoke(new MethodInvoker(() => form.setOptions(token, options)));
+                    Program.globalForm.BeginInvoke(new MethodInvoker(() => form.setOptions(token, options)));
                 }
                 catch (Exception e) {
-                    form.BeginInvoke(new MethodInvoker(() => MessageBox.Show(form, "Optionen konnten nicht geladen werden: " + e.Message,
+                    Program.globalForm.BeginInvoke(new MethodInvoker(() => MessageBox.Show(form, "Optionen konnten nicht geladen werden: " + e.Message,
                         "Upload-Server", MessageBoxButtons.OK, MessageBoxIcon.Error)));
                 }
             });

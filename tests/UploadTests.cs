@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Windows.Forms;
 using VelbeNo;
 using Xunit;
@@ -34,6 +35,16 @@ namespace Tests {
             App.Ui(() => App.Find<ComboBox>("userCombobox").SelectedItem = "anna");
             App.WaitForOptions();
             App.SetAccounts("anna", "token-anna");
+            App.Cancel(true);
+
+            // Options that come back before the new window has shown still reach it.
+            App.Ui(() => {
+                PreQueueForm.myself = new PreQueueForm();
+                Program.appContext.getPreQueueOptions(null);
+                Thread.Sleep(500);
+                PreQueueForm.myself.Show();
+            });
+            App.WaitForOptions();
             App.Cancel(true);
         }
 
