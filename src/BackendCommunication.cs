@@ -80,7 +80,7 @@ namespace VelbeNo {
         }
 
         public static void guiPreUploadOptions(string token, PreQueueForm form) {
-            // Answers through the hidden global form: the waiting list asks before it has shown and has a handle.
+            // Answers through the hidden global form, since the waiting list asks before it is shown and has no handle yet.
             Task.Run(() => {
                 try {
                     HttpWebRequest request = WebRequest.CreateHttp(url("options", "token", token));
