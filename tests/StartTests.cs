@@ -11,7 +11,7 @@ using VelbeNo;
 using Xunit;
 
 namespace Tests {
-    // Issue "Build, start": the start, a second start, and debug mode.
+    // The start, a second start, and debug mode.
     [Collection("App")]
     public class StartTests {
         readonly App app;

@@ -7,7 +7,7 @@ using VelbeNo;
 using Xunit;
 
 namespace Tests {
-    // Issue "Upload server": the options of an account and the upload.
+    // The options of an account and the upload.
     [Collection("App")]
     public class UploadTests {
         readonly App app;

@@ -9,7 +9,7 @@ using VelbeNo;
 using Xunit;
 
 namespace Tests {
-    // Issue "Application context": the waiting list, the choice of documents and account, cancel.
+    // The waiting list, the choice of documents and account, cancel.
     [Collection("App")]
     public class WaitingListTests {
         readonly App app;
