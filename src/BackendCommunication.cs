@@ -96,7 +96,7 @@ namespace VelbeNo {
 
         public static void setState(QueuedFile qf, QueuedFile.State state) {
             qf.CurrentState = state;
-            MyLogger.writeOwnLine(qf.ToString2());
+            MyLogger.writeOwnLine(qf.ToLogString());
         }
 
         public static void upload(QueuedFile qf) {

@@ -33,7 +33,7 @@ namespace VelbeNo {
             return _Name;
         }
 
-        public string ToString2() {
+        public string ToLogString() {
             return string.Format("{0} {1} {2} {3}", _Name, CurrentStateText, Url, FilePath);
         }
 
