@@ -12,7 +12,7 @@ namespace VelbeNo
 	/// </summary>
 	public class PreQueueForm : System.Windows.Forms.Form
 	{
-		static readonly System.Random getrandom = new System.Random();
+		static readonly System.Random random = new System.Random();
 
 		private static System.ComponentModel.BindingList<QueuedFile> prequeued_files = new System.ComponentModel.BindingList<QueuedFile>();
 
@@ -250,7 +250,7 @@ namespace VelbeNo
 			int cnt = qfs.Length;
 			string set_name = null;
 			if(cnt > 0)
-				set_name = string.Format("{0:yyyy-MM-dd HH:mm:ss}+{1}+{2}", System.DateTime.Now, cnt, getrandom.Next(1024));
+				set_name = string.Format("{0:yyyy-MM-dd HH:mm:ss}+{1}+{2}", System.DateTime.Now, cnt, random.Next(1024));
 
 			string paper = ((BackendCommunication.Material)papercombo.SelectedItem).visible_id;
 			string envelope = ((BackendCommunication.Material)envelopecombo.SelectedItem).visible_id;
