@@ -102,7 +102,7 @@ namespace VelbeNo
                         MyLogger.writeOwnLine(String.Format("arg{0}:{1}", i, args[i]));
                     }
                 }
-                MyApplicationContext appContext = new MyApplicationContext("Software\\" + _resource_manager.GetString("REGISTRY_KEY"), _resource_manager.GetString("TMP_FILE_EXTENSION"));
+                MyApplicationContext appContext = new MyApplicationContext(keyname, _resource_manager.GetString("TMP_FILE_EXTENSION"));
                 globalForm = new GlobalForm();
                 globalForm.Show();
                 globalForm.Hide();
