@@ -1,8 +1,6 @@
-using TORVATRA_Printer;
 using Microsoft.Win32;
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Resources;
 using System.Security.Principal;
