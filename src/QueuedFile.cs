@@ -6,7 +6,7 @@ namespace VelbeNo {
             Queued = 1,
             Uploading = 2,
             Analyzing = 3,
-            Failed = 4, // susteme error from upload server
+            Failed = 4, // system error from upload server
             Finished = 6 // pdf created, pdf url available
         }
 
@@ -47,7 +47,7 @@ namespace VelbeNo {
 
         public string set_identifier { get; set; }
         // number of elements in the set. Helps checking if the file has been
-        // printed completele, which is used to move set files to a separate directory.
+        // printed completely, which is used to move set files to a separate directory.
         public int set_element_count { get; set; }
 
         public string CurrentStateText {
